@@ -64,10 +64,7 @@ namespace EvilTimKeyboard.Example
                 case "wall" when words.Length == 5 && Numbers(words, 1, out n):
                     var from = new Vector3(n[0], 0f, n[1]);
                     var to = new Vector3(n[2], 0f, n[3]);
-                    var wall = new GameObject("Wall");
-                    wall.transform.position = (from + to) * 0.5f + Vector3.up * 1.5f;
-                    if ((to - from).sqrMagnitude > 0f) wall.transform.rotation = Quaternion.LookRotation(to - from, Vector3.up);
-                    wall.AddComponent<BoxCollider>().size = new Vector3(0.2f, 3f, (to - from).magnitude);
+                    round.AddWall(from, to);
                     Console.WriteLine($"wall from {from} to {to}");
                     return true;
 

@@ -2,7 +2,7 @@
 // registry serves. It holds only what the plugin, the example and the tests call, run as the game
 // runs it on a host: EnemyAI's loop (stun timer, AI interval, search routine, moving the agent,
 // hits, death, stun), players that take damage and knockback on a flat floor at y = 0, and the
-// round that hosts them and spawns a registered enemy up to its MaxCount.
+// round that hosts them, with its walls, and spawns a registered enemy up to its MaxCount.
 using System;
 using System.Collections.Generic;
 using GameNetcodeStuff;
@@ -233,6 +233,16 @@ public class StartOfRound : NetworkBehaviour
         allPlayerScripts = players.ToArray();
         if (localPlayerController == null) localPlayerController = GameNetworkManager.Instance.localPlayerController = player;
         return player;
+    }
+
+    /// <summary>A wall of the level between two points on the floor, 3 m high, blocking sight.</summary>
+    public GameObject AddWall(Vector3 from, Vector3 to)
+    {
+        var wall = new GameObject("Wall");
+        wall.transform.position = (from + to) * 0.5f + Vector3.up * 1.5f;
+        if ((to - from).sqrMagnitude > 0f) wall.transform.rotation = Quaternion.LookRotation(to - from, Vector3.up);
+        wall.AddComponent<BoxCollider>().size = new Vector3(0.2f, 3f, (to - from).magnitude);
+        return wall;
     }
 }
 

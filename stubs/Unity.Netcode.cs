@@ -11,16 +11,15 @@ namespace Unity.Netcode
         public static NetworkManager Singleton { get; private set; }
 
         public bool IsServer { get; private set; }
-        public bool IsClient { get; private set; }
 
         private void Awake() => Singleton = this;
 
-        public bool StartHost() => IsServer = IsClient = true;
+        public bool StartHost() => IsServer = true;
 
         public bool StartClient()
         {
             IsServer = false;
-            return IsClient = true;
+            return true;
         }
     }
 

@@ -1159,7 +1159,7 @@ namespace EvilTimKeyboard
                 position.y = floorHeight;
 
             modelRoot.localPosition = position;
-            modelRoot.localRotation = Quaternion.Euler(pitch, roll, yaw);
+            modelRoot.localRotation = Quaternion.Euler(pitch, yaw, roll);
         }
 
         private void UpdateTint()

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Reflection;
 using GameNetcodeStuff;
 using LethalLib.Modules;
 using Unity.Netcode;
@@ -23,6 +24,10 @@ namespace EvilTimKeyboard.Tests
             Assert.Same(keyboard, keyboard.GetComponentInChildren<EnemyAICollisionDetect>().mainScript);
             Assert.Equal(Plugin.BestiaryNode.creatureFileID, keyboard.GetComponentInChildren<ScanNodeProperties>().creatureScanID);
             Assert.InRange(keyboard.modelRoot.localPosition.y, 0.2f, 0.4f);
+            // Calm, the model turns about its vertical axis by the yaw sway alone.
+            float time = Time.time + (float)typeof(EvilTimKeyboardAI).GetField("noiseSeed", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(keyboard);
+            Vector3 forward = keyboard.modelRoot.localRotation * Vector3.forward;
+            Assert.Equal(Mathf.Sin(time * 1.1f) * 2.5f, (float)System.Math.Atan2(forward.x, forward.z) * Mathf.Rad2Deg, 2);
             Assert.NotNull(World.Spawn(5f, 5f));
             Assert.Null(World.Spawn(6f, 6f));
         }

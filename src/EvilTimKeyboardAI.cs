@@ -857,10 +857,10 @@ namespace EvilTimKeyboard
             Vector3 toTarget = targetPlayer.transform.position - transform.position;
             toTarget.y = 0f;
 
-            // Despite its name this is a distance, AttackRange + 0.5 m. It is compared squared, so
-            // with a range of 2 turning starts inside 2.5 m.
-            float time = settings.AttackRange + 0.5f;
-            if (toTarget.sqrMagnitude < time * time)
+            // AttackRange + 0.5 m, compared squared, so with a range of 2 turning starts inside
+            // 2.5 m.
+            float turnDistance = settings.AttackRange + 0.5f;
+            if (toTarget.sqrMagnitude < turnDistance * turnDistance)
                 FaceTowards(targetPlayer.transform.position, 200f * dt);
         }
 

@@ -93,7 +93,7 @@ namespace EvilTimKeyboard
             if (clip == null)
             {
                 Plugin.Log.LogError("Sound '" + name + "' was not found. Expected it inside the '"
-                                    + "eviltimekeyboardassets" + "' bundle or as '"
+                                    + Plugin.BundleName + "' bundle or as '"
                                     + Path.Combine("Audio", name + ".mp3") + "' next to EvilTimKeyboard.dll. "
                                     + "The enemy will be silent for this sound.");
                 return null;

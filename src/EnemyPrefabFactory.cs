@@ -150,7 +150,7 @@ namespace EvilTimKeyboard
             ai.updatePositionThreshold = 0.25f;
             ai.syncMovementSpeed = 0.22f;
             ai.exitVentAnimationTime = 0f;
-            ai.enemyHP = 4;
+            ai.enemyHP = EvilTimKeyboardAI.MaxHealth;
             // Four states at indices 0 to 3, in this order.
             ai.enemyBehaviourStates = new EnemyBehaviourState[]
             {

@@ -306,13 +306,13 @@ namespace EvilTimKeyboard
                 foreach (Transform t in GetComponentsInChildren<Transform>(true))
                     t.gameObject.hideFlags = HideFlags.None;
 
-                if (modelRoot == null) modelRoot = transform.Find("ModelRoot");
+                if (modelRoot == null) modelRoot = transform.Find(EnemyPrefabFactory.ModelRootName);
                 if (keyboardRenderer == null && modelRoot != null) keyboardRenderer = modelRoot.GetComponentInChildren<MeshRenderer>(true);
-                if (mapDotRenderer == null) mapDotRenderer = FindChildComponent<MeshRenderer>("MapDot");
+                if (mapDotRenderer == null) mapDotRenderer = FindChildComponent<MeshRenderer>(EnemyPrefabFactory.MapDotName);
 
-                if (eye == null) eye = transform.Find("Eye");
-                if (creatureVoice == null) creatureVoice = FindChildComponent<AudioSource>("CreatureVoice");
-                if (creatureSFX == null) creatureSFX = FindChildComponent<AudioSource>("CreatureSFX");
+                if (eye == null) eye = transform.Find(EnemyPrefabFactory.EyeName);
+                if (creatureVoice == null) creatureVoice = FindChildComponent<AudioSource>(EnemyPrefabFactory.VoiceName);
+                if (creatureSFX == null) creatureSFX = FindChildComponent<AudioSource>(EnemyPrefabFactory.SfxName);
                 if (agent == null) agent = GetComponent<NavMeshAgent>();
 
                 if (creatureAnimator == null) creatureAnimator = GetComponent<Animator>();
@@ -1080,7 +1080,7 @@ namespace EvilTimKeyboard
                     0f,
                     Mathf.Lerp(Mathf.Max(hoverHeight, floorHeight), 0.1f, drop),
                     Mathf.Lerp(0f, KeyboardModel.Height * 0.5f, drop));
-                modelRoot.localRotation = Quaternion.Euler(Mathf.Lerp(-14f, -90f, drop), 0f, 0f);
+                modelRoot.localRotation = Quaternion.Euler(Mathf.Lerp(EnemyPrefabFactory.RestPitch, -90f, drop), 0f, 0f);
                 return;
             }
 
@@ -1093,7 +1093,7 @@ namespace EvilTimKeyboard
             Vector3 position = new Vector3(0f, hoverHeight + bob, 0f);
 
             // Facing tilt (pitch) — nose down a little, increased when aggressive.
-            float pitch = -14f + aggressionBlend * 12f + Mathf.Sin(time * 0.8f) * 1.5f;
+            float pitch = EnemyPrefabFactory.RestPitch + aggressionBlend * 12f + Mathf.Sin(time * 0.8f) * 1.5f;
             float roll = Mathf.Sin(time * 0.55f) * 3f * (1f - aggressionBlend);
             float yaw = Mathf.Sin(time * 1.1f) * 2.5f;
 

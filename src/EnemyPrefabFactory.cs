@@ -212,8 +212,8 @@ namespace EvilTimKeyboard
             enemyType.pushPlayerForce = 0f;
             enemyType.pushPlayerDistance = 0f;
             enemyType.SizeLimit = NavSizeLimit.NoLimit;
-            enemyType.EnemySize = global::EnemySize.Giant;
-            enemyType.WaterType = global::EnemyWaterType.Default;
+            enemyType.EnemySize = EnemySize.Giant;
+            enemyType.WaterType = EnemyWaterType.Default;
 
             enemyType.timeToPlayAudio = 0f;
             enemyType.loudnessMultiplier = 1f;

@@ -352,9 +352,9 @@ namespace EvilTimKeyboard
 
                 if (mapDotRenderer != null)
                 {
-                    MeshFilter mapMesh = mapDotRenderer.GetComponent<MeshFilter>();
-                    if (mapMesh != null && mapMesh.sharedMesh == null)
-                        mapMesh.sharedMesh = KeyboardModel.MapDotMesh;
+                    MeshFilter mapDotFilter = mapDotRenderer.GetComponent<MeshFilter>();
+                    if (mapDotFilter != null && mapDotFilter.sharedMesh == null)
+                        mapDotFilter.sharedMesh = KeyboardModel.MapDotMesh;
                     if (mapDotRenderer.sharedMaterial == null)
                         mapDotRenderer.sharedMaterial = KeyboardModel.MapDotMaterial;
                 }

@@ -631,13 +631,11 @@ namespace EvilTimKeyboard
             if (enemyBehaviourStates != null && index < enemyBehaviourStates.Length)
                 currentBehaviourState = enemyBehaviourStates[index];
 
-            PlayerControllerB resolvedTarget = null;
+            targetPlayer = null;
             StartOfRound round = StartOfRound.Instance;
             // An out-of-range index resolves to no target rather than throwing.
             if (targetIndex >= 0 && round != null && round.allPlayerScripts != null && targetIndex < round.allPlayerScripts.Length)
-                resolvedTarget = round.allPlayerScripts[targetIndex];
-
-            targetPlayer = resolvedTarget;
+                targetPlayer = round.allPlayerScripts[targetIndex];
         }
 
         // ------------------------------------------------------------------

@@ -9,7 +9,7 @@ using State = EvilTimKeyboard.EvilTimKeyboardAI.KeyboardState;
 
 namespace EvilTimKeyboard.Tests
 {
-    /// <summary>The keyboard's jobs, each through a keyboard that the game spawns.</summary>
+    /// <summary>What the keyboard does, each through a keyboard that the game spawns.</summary>
     public class KeyboardTests
     {
         [Fact]
